@@ -18,7 +18,7 @@ public static class BBT_Program
         // directory and needs no API configuration.
         if (parsed.ListTests)
         {
-            var tests = BBT_PromptEvalTestDiscovery.DiscoverTests(parsed.SuiteDirectory);
+            var tests = SYSAFEN_PromptEvalTestDiscovery.DiscoverTests(parsed.SuiteDirectory);
             foreach (var test in tests.OrderBy(static value => value.TestName, StringComparer.OrdinalIgnoreCase))
             {
                 Console.WriteLine(test.TestName);
@@ -26,8 +26,8 @@ public static class BBT_Program
             return 0;
         }
 
-        var suiteTests = BBT_PromptEvalTestDiscovery.DiscoverTests(parsed.SuiteDirectory);
-        IReadOnlyList<BBT_PromptEvalTestCase> selected = suiteTests;
+        var suiteTests = SYSAFEN_PromptEvalTestDiscovery.DiscoverTests(parsed.SuiteDirectory);
+        IReadOnlyList<SYSAFEN_PromptEvalTestCase> selected = suiteTests;
         if (!string.IsNullOrWhiteSpace(parsed.SingleTestName))
         {
             // The name match ignores case, so a name that matches nothing gives an empty selection
@@ -41,14 +41,14 @@ public static class BBT_Program
             return 1;
         }
 
-        var runId = BBT_PromptEvalRunId.NewRunId();
-        var runDirectory = BBT_PromptEvalPaths.EnsureRunDirectory(parsed.OutputDirectory, runId);
+        var runId = SYSAFEN_PromptEvalRunId.NewRunId();
+        var runDirectory = SYSAFEN_PromptEvalPaths.EnsureRunDirectory(parsed.OutputDirectory, runId);
         var eventsPath = Path.Combine(runDirectory, "events.jsonl");
 
         // Declared with await using so the event log is flushed and closed on every return path
         // after this point, including the early error returns below.
-        await using var events = new BBT_PromptEvalJsonlEventWriter(runId, eventsPath);
-        var artifacts = new BBT_PromptEvalArtifactStore(runDirectory);
+        await using var events = new SYSAFEN_PromptEvalJsonlEventWriter(runId, eventsPath);
+        var artifacts = new SYSAFEN_PromptEvalArtifactStore(runDirectory);
 
         var meta = new
         {
@@ -72,11 +72,11 @@ public static class BBT_Program
         // before any test executes.
         var pipelineMode = (parsed.PipelineMode ?? "intent").Trim().ToLowerInvariant();
         var validationMode = parsed.ValidationMode;
-        var evaluator = new BBT_PromptEvalEvaluator();
+        var evaluator = new SYSAFEN_PromptEvalEvaluator();
 
-        BBT_OpenAiConfig openAiConfig = null;
-        BBT_PromptEvalTestExecutor intentExecutor = null;
-        BBT_WebsitePromptEvalTestExecutor websiteExecutor = null;
+        SYSAFEN_OpenAiConfig openAiConfig = null;
+        SYSAFEN_PromptEvalTestExecutor intentExecutor = null;
+        SYSAFEN_WebsitePromptEvalTestExecutor websiteExecutor = null;
         HttpClient websiteHttpClient = null;
         HttpClient openAiHttpClient = null;
 
@@ -84,25 +84,25 @@ public static class BBT_Program
         {
             // This check runs before the environment configuration is loaded, so an unsupported
             // combination fails without needing an API key.
-            if (validationMode == BBT_PromptEvalValidationMode.PersistRoundtrip)
+            if (validationMode == SYSAFEN_PromptEvalValidationMode.PersistRoundtrip)
             {
                 Console.Error.WriteLine("Validation mode 'persist_roundtrip' is not supported for pipeline 'intent' yet. Use --pipeline website, or use --validation-mode validate_only.");
                 return 1;
             }
 
-            openAiConfig = BBT_OpenAiConfig.LoadFromEnvironment();
+            openAiConfig = SYSAFEN_OpenAiConfig.LoadFromEnvironment();
             openAiHttpClient = new HttpClient();
-            var openAi = new BBT_OpenAiResponsesClient(openAiHttpClient, openAiConfig);
-            var builder = new BBT_StrategySpecBuilderFromIntent();
-            var validator = new BBT_StrategySpecValidationPipeline();
-            intentExecutor = new BBT_PromptEvalTestExecutor(openAi, builder, validator, events, artifacts, openAiConfig);
+            var openAi = new SYSAFEN_OpenAiResponsesClient(openAiHttpClient, openAiConfig);
+            var builder = new SYSAFEN_StrategySpecBuilderFromIntent();
+            var validator = new SYSAFEN_StrategySpecValidationPipeline();
+            intentExecutor = new SYSAFEN_PromptEvalTestExecutor(openAi, builder, validator, events, artifacts, openAiConfig);
         }
         else if (pipelineMode == "website")
         {
-            var websiteConfig = BBT_WebsiteEvalConfig.Load(parsed);
-            websiteHttpClient = BBT_WebsiteAiChatClient.CreateHttpClientWithCookies();
-            var client = new BBT_WebsiteAiChatClient(websiteHttpClient, websiteConfig);
-            websiteExecutor = new BBT_WebsitePromptEvalTestExecutor(client, validationMode, events, artifacts);
+            var websiteConfig = SYSAFEN_WebsiteEvalConfig.Load(parsed);
+            websiteHttpClient = SYSAFEN_WebsiteAiChatClient.CreateHttpClientWithCookies();
+            var client = new SYSAFEN_WebsiteAiChatClient(websiteHttpClient, websiteConfig);
+            websiteExecutor = new SYSAFEN_WebsitePromptEvalTestExecutor(client, validationMode, events, artifacts);
         }
         else
         {
@@ -167,7 +167,7 @@ public static class BBT_Program
         };
 
         await artifacts.WriteTextAsync("summary.json", JsonSerializer.Serialize(summary, new JsonSerializerOptions { WriteIndented = true }));
-        await artifacts.WriteTextAsync("report.md", BBT_PromptEvalReportWriter.BuildReportMarkdown(summary));
+        await artifacts.WriteTextAsync("report.md", SYSAFEN_PromptEvalReportWriter.BuildReportMarkdown(summary));
 
         await events.WriteEventAsync("run_end", new { status = failed == 0 ? "ok" : "failed", failed = failed });
         openAiHttpClient?.Dispose();

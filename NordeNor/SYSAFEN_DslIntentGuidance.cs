@@ -6,7 +6,7 @@ namespace NordeNor;
 /// Static prompt guidance that describes the canonical dslSpec wrapper and gives ready-made
 /// expression recipes for common indicators.
 /// </summary>
-public static class BBT_DslIntentGuidance
+public static class SYSAFEN_DslIntentGuidance
 {
     public static string GetGuidanceText()
     {

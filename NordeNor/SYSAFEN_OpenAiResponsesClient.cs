@@ -4,19 +4,19 @@ using System.Text.Json;
 
 namespace NordeNor;
 
-public sealed record BBT_OpenAiIntentCallResult(
+public sealed record SYSAFEN_OpenAiIntentCallResult(
     string RequestJson,
     string ResponseJson,
     string OutputText,
     DateTimeOffset StartedUtc,
     DateTimeOffset EndedUtc);
 
-public sealed class BBT_OpenAiResponsesClient
+public sealed class SYSAFEN_OpenAiResponsesClient
 {
     private readonly HttpClient _httpClient;
-    private readonly BBT_OpenAiConfig _config;
+    private readonly SYSAFEN_OpenAiConfig _config;
 
-    public BBT_OpenAiResponsesClient(HttpClient httpClient, BBT_OpenAiConfig config)
+    public SYSAFEN_OpenAiResponsesClient(HttpClient httpClient, SYSAFEN_OpenAiConfig config)
     {
         _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
         _config = config ?? throw new ArgumentNullException(nameof(config));
@@ -25,7 +25,7 @@ public sealed class BBT_OpenAiResponsesClient
     /// <summary>
     /// Sends one structured-output request whose reply must match the given schema in strict mode.
     /// </summary>
-    public async Task<BBT_OpenAiIntentCallResult> CreateIntentAsync(string prompt, JsonElement intentJsonSchema)
+    public async Task<SYSAFEN_OpenAiIntentCallResult> CreateIntentAsync(string prompt, JsonElement intentJsonSchema)
     {
         if (string.IsNullOrWhiteSpace(prompt))
         {
@@ -112,7 +112,7 @@ public sealed class BBT_OpenAiResponsesClient
         // The extraction result is ignored; on failure OutputText is empty and the caller has to
         // treat that as a failed generation.
         TryExtractOutputJsonText(responseJson, out var outputText, out var error);
-        return new BBT_OpenAiIntentCallResult(requestJson, responseJson, outputText, started, ended);
+        return new SYSAFEN_OpenAiIntentCallResult(requestJson, responseJson, outputText, started, ended);
     }
 
     /// <summary>

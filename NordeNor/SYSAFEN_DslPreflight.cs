@@ -4,7 +4,7 @@ using BestBackTester;
 
 namespace NordeNor;
 
-public static class BBT_DslPreflight
+public static class SYSAFEN_DslPreflight
 {
     /// <summary>
     /// Returns false with a message rather than throwing; on failure normalizedDslJson still holds

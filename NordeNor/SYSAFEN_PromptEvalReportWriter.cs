@@ -17,14 +17,14 @@ public static class SYSAFEN_PromptEvalReportWriter
 
         var root = doc.RootElement;
 
-        var runId = root.TryGetProperty("run_id", out var runIdEl) && runIdEl.ValueKind == JsonValueKind.String ? runIdEl.GetString() ?? "" : "";
+        var runId = root.TryGetProperty("runId", out var runIdEl) && runIdEl.ValueKind == JsonValueKind.String ? runIdEl.GetString() ?? "" : "";
         var model = root.TryGetProperty("model", out var modelEl) && modelEl.ValueKind == JsonValueKind.String ? modelEl.GetString() ?? "" : "";
         // Uses the raw JSON text of whatever kind is present, so a number 0.2 prints as 0.2 and
         // null prints empty.
         var temperature = root.TryGetProperty("temperature", out var tempEl) ? tempEl.ToString() : "";
-        var total = root.TryGetProperty("total", out var totalEl) && totalEl.TryGetInt32(out var totalVal) ? totalVal : 0;
-        var failed = root.TryGetProperty("failed", out var failedEl) && failedEl.TryGetInt32(out var failedVal) ? failedVal : 0;
-        var passed = root.TryGetProperty("passed", out var passedEl) && passedEl.TryGetInt32(out var passedVal) ? passedVal : 0;
+        var total = root.TryGetProperty("totalTests", out var totalEl) && totalEl.TryGetInt32(out var totalVal) ? totalVal : 0;
+        var failed = root.TryGetProperty("failedTests", out var failedEl) && failedEl.TryGetInt32(out var failedVal) ? failedVal : 0;
+        var passed = root.TryGetProperty("passedTests", out var passedEl) && passedEl.TryGetInt32(out var passedVal) ? passedVal : 0;
 
         var sb = new StringBuilder();
         sb.AppendLine("## Prompt Eval Report");
@@ -43,16 +43,16 @@ public static class SYSAFEN_PromptEvalReportWriter
         {
             foreach (var item in resultsEl.EnumerateArray())
             {
-                var testName = item.TryGetProperty("test_name", out var tnEl) && tnEl.ValueKind == JsonValueKind.String ? tnEl.GetString() ?? "" : "";
+                var testName = item.TryGetProperty("test", out var tnEl) && tnEl.ValueKind == JsonValueKind.String ? tnEl.GetString() ?? "" : "";
                 // A missing or non-boolean value renders as "no" instead of throwing from
                 // GetBoolean.
                 var pass = item.TryGetProperty("pass", out var passEl) && (passEl.ValueKind == JsonValueKind.True || passEl.ValueKind == JsonValueKind.False) && passEl.GetBoolean();
                 var attempt = item.TryGetProperty("attempt", out var attEl) && attEl.TryGetInt32(out var attVal) ? attVal : 0;
-                var preflightOk = item.TryGetProperty("preflight_ok", out var poEl) && (poEl.ValueKind == JsonValueKind.True || poEl.ValueKind == JsonValueKind.False) && poEl.GetBoolean();
-                var preflightCode = item.TryGetProperty("preflight_error_code", out var pcEl) && pcEl.ValueKind == JsonValueKind.String ? pcEl.GetString() ?? "" : "";
+                var preflightOk = item.TryGetProperty("preflightOk", out var poEl) && (poEl.ValueKind == JsonValueKind.True || poEl.ValueKind == JsonValueKind.False) && poEl.GetBoolean();
+                var preflightCode = item.TryGetProperty("preflightErrorCode", out var pcEl) && pcEl.ValueKind == JsonValueKind.String ? pcEl.GetString() ?? "" : "";
 
                 var failedChecks = "";
-                if (item.TryGetProperty("failed_checks", out var fcEl) && fcEl.ValueKind == JsonValueKind.Array)
+                if (item.TryGetProperty("failedChecks", out var fcEl) && fcEl.ValueKind == JsonValueKind.Array)
                 {
                     // Non-string entries are dropped, so ["a", 1, "b"] renders as "a, b".
                     failedChecks = string.Join(", ", fcEl.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()));

@@ -72,3 +72,25 @@ public sealed class SYSAFEN_StrategyIntentScheduleV1
     [JsonPropertyName("times_of_day")]
     public IReadOnlyList<string> TimesOfDay { get; init; } = System.Array.Empty<string>();
 }
+
+/// <summary>
+/// One DSL indicator of the intent. DslJson holds either a JSON string with the DSL or inline JSON;
+/// the executor and the builder accept both.
+/// </summary>
+public sealed class SYSAFEN_StrategyIntentDslIndicatorV1
+{
+    [JsonPropertyName("key")]
+    public string Key { get; init; } = string.Empty;
+
+    [JsonPropertyName("name")]
+    public string Name { get; init; } = string.Empty;
+
+    /// <summary>
+    /// Copied to the spec's indicator only when it has a value.
+    /// </summary>
+    [JsonPropertyName("expect")]
+    public bool? Expect { get; init; }
+
+    [JsonPropertyName("dsl_json")]
+    public JsonElement DslJson { get; init; }
+}

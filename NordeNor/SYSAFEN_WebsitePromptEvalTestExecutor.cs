@@ -51,18 +51,18 @@ namespace NordeNor
             {
                 await _events.WriteEventAsync("pipeline_step", new { test = test.TestName, step = "website_call_failed", message = ex.Message });
                 // The call failure is returned as a result, not thrown, so one failing test does
-                // not stop the run. exitCode stays 0 on every path.
+                // not stop the run. Attempt stays 0 on every path: the website makes one attempt.
                 return new SYSAFEN_PromptEvalTestExecutionResult(
-                    testName: test.TestName,
-                    testFolder: testFolder,
-                    ok: false,
-                    exitCode: 0,
-                    exportedSpecJson: null,
-                    pipelineResult: null,
-                    preflightErrorCode: "WEBSITE_CALL_FAILED",
-                    preflightErrorMessage: ex.Message,
-                    canonicalizations: 0,
-                    autoRepairs: 0);
+                    TestName: test.TestName,
+                    TestFolder: testFolder,
+                    PreflightOk: false,
+                    Attempt: 0,
+                    SpecJson: null,
+                    Pipeline: null,
+                    PreflightErrorCode: "WEBSITE_CALL_FAILED",
+                    PreflightErrorMessage: ex.Message,
+                    CanonicalizationCount: 0,
+                    AutoRepairCount: 0);
             }
 
             // The raw reply is saved before parsing so a reply that cannot be parsed is still
@@ -229,16 +229,16 @@ namespace NordeNor
             });
 
             return new SYSAFEN_PromptEvalTestExecutionResult(
-                testName: test.TestName,
-                testFolder: testFolder,
-                ok: verdictOk,
-                exitCode: 0,
-                exportedSpecJson: exportedSpecJson,
-                pipelineResult: null,
-                preflightErrorCode: preflightErrorCode,
-                preflightErrorMessage: preflightErrorMessage,
-                canonicalizations: canonicalizations,
-                autoRepairs: autoRepairs);
+                TestName: test.TestName,
+                TestFolder: testFolder,
+                PreflightOk: verdictOk,
+                Attempt: 0,
+                SpecJson: exportedSpecJson,
+                Pipeline: null,
+                PreflightErrorCode: preflightErrorCode,
+                PreflightErrorMessage: preflightErrorMessage,
+                CanonicalizationCount: canonicalizations,
+                AutoRepairCount: autoRepairs);
         }
 
         // Calls the MCP tools endpoint directly with dry_run_apply_strategy_spec.

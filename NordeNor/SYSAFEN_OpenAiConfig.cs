@@ -1,13 +1,13 @@
 namespace NordeNor;
 
-public sealed class BBT_OpenAiConfig
+public sealed class SYSAFEN_OpenAiConfig
 {
     public string ApiKey { get; }
     public string BaseUrl { get; }
     public string Model { get; }
     public decimal Temperature { get; }
 
-    private BBT_OpenAiConfig(string apiKey, string baseUrl, string model, decimal temperature)
+    private SYSAFEN_OpenAiConfig(string apiKey, string baseUrl, string model, decimal temperature)
     {
         ApiKey = apiKey;
         BaseUrl = baseUrl;
@@ -18,7 +18,7 @@ public sealed class BBT_OpenAiConfig
     /// <summary>
     /// Throws when the key or model is missing; the temperature is optional.
     /// </summary>
-    public static BBT_OpenAiConfig LoadFromEnvironment()
+    public static SYSAFEN_OpenAiConfig LoadFromEnvironment()
     {
         var apiKey = (Environment.GetEnvironmentVariable("OPENAI_API_KEY") ?? string.Empty).Trim();
         if (apiKey.Length == 0)
@@ -49,6 +49,6 @@ public sealed class BBT_OpenAiConfig
             temperature = parsed;
         }
 
-        return new BBT_OpenAiConfig(apiKey, baseUrl, model, temperature);
+        return new SYSAFEN_OpenAiConfig(apiKey, baseUrl, model, temperature);
     }
 }

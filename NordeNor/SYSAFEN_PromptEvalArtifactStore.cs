@@ -4,11 +4,11 @@ namespace NordeNor;
 /// Writes run artifacts as files under one run directory, creating any subfolders a relative name
 /// needs.
 /// </summary>
-public sealed class BBT_PromptEvalArtifactStore
+public sealed class SYSAFEN_PromptEvalArtifactStore
 {
     private readonly string _runDirectory;
 
-    public BBT_PromptEvalArtifactStore(string runDirectory)
+    public SYSAFEN_PromptEvalArtifactStore(string runDirectory)
     {
         if (string.IsNullOrWhiteSpace(runDirectory))
         {
