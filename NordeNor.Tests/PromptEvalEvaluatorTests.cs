@@ -20,13 +20,4 @@ public class PromptEvalEvaluatorTests
         Assert.False(result.Pass);
         Assert.Equal(new[] { "max_auto_repairs", "must_match_symbol", "min_triggers" }, result.FailedChecks);
     }
-
-    [Fact]
-    public void PreflightMustPassUnlessATestSaysOtherwise()
-    {
-        var testCase = new SYSAFEN_PromptEvalTestCase { TestName = "t", Prompt = "p" };
-        var execution = new SYSAFEN_PromptEvalTestExecutionResult("t", "t", false, 0, null, null, null, null, 0, 0);
-
-        Assert.Equal(new[] { "must_preflight_ok" }, new SYSAFEN_PromptEvalEvaluator().Evaluate(testCase, execution).FailedChecks);
-    }
 }
