@@ -14,7 +14,7 @@ namespace SYSAFEN_McpServer.Specs.Validation;
 public sealed class SYSAFEN_StrategySpecPreflightValidator
 {
     private static readonly Regex TimeOfDay = new(@"^([01]\d|2[0-3]):[0-5]\d$");
-    private static readonly Regex LooseTimeOfDay = new(@"^(?<h>\d{1,2})[:.](?<m>\d{2})$|^(?<h>\d{2})(?<m>\d{2})$");
+    private static readonly Regex LooseTimeOfDay = new(@"^(?<h>[01]?\d|2[0-3])[:.](?<m>[0-5]\d)$|^(?<h>[01]\d|2[0-3])(?<m>[0-5]\d)$");
 
     public sealed class SYSAFEN_PreflightResult
     {
@@ -114,7 +114,7 @@ public sealed class SYSAFEN_StrategySpecPreflightValidator
 
                 var timePath = $"{path}/times_of_day/{j}";
                 var loose = text is null ? Match.Empty : LooseTimeOfDay.Match(text);
-                var fix = loose.Success && int.Parse(loose.Groups["h"].Value) < 24 && int.Parse(loose.Groups["m"].Value) < 60
+                var fix = loose.Success
                     ? new[] { (timePath, (JsonNode?)$"{int.Parse(loose.Groups["h"].Value):00}:{loose.Groups["m"].Value}") }
                     : Array.Empty<(string, JsonNode?)>();
                 return Error("INVALID_TIME_OF_DAY", $"Trigger '{key}': times_of_day entry {times[j].GetRawText()} is not HH:mm.", timePath, fix);
