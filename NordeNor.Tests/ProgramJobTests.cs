@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using NordeNor;
 
@@ -63,7 +64,7 @@ public class ProgramJobTests : IDisposable
     private static JsonElement Summary(string runFolder) =>
         JsonDocument.Parse(File.ReadAllText(Path.Combine(runFolder, "summary.json"))).RootElement;
 
-    private static string IntentReply(string dsl) => JsonSerializer.Serialize(new
+    private static string IntentReply(string? dsl) => JsonSerializer.Serialize(new
     {
         output = new[]
         {
@@ -75,7 +76,7 @@ public class ProgramJobTests : IDisposable
                     new
                     {
                         type = "output_text",
-                        text = $$"""{"strategy_name":"EMA cross","symbol":"spy","backtest_start_date":"2024-01-02","backtest_end_date":"2024-06-28","schedule":{"from_date":null,"to_date":null,"weekday_bitmask":null,"schedule":null,"fire_type":null,"times_of_day":["10:30"]},"dsl_indicators":[{"key":"close_above_ema","name":"Close above EMA 21","expect":null,"dsl_json":{{JsonSerializer.Serialize(dsl)}}}],"assumptions":[],"unknowns":[]}"""
+                        text = $$"""{"strategy_name":"EMA cross","symbol":"spy","backtest_start_date":"2024-01-02","backtest_end_date":"2024-06-28","schedule":{"from_date":null,"to_date":null,"weekday_bitmask":null,"schedule":null,"fire_type":null,"times_of_day":["10:30"]},"dsl_indicators":{{(dsl is null ? "null" : "[{\"key\":\"close_above_ema\",\"name\":\"Close above EMA 21\",\"expect\":null,\"dsl_json\":" + JsonSerializer.Serialize(dsl) + "}]")}},"assumptions":[],"unknowns":[]}"""
                     }
                 }
             }
@@ -141,6 +142,7 @@ public class ProgramJobTests : IDisposable
         WriteTest("EMA cross", "Buy SPY when close is above EMA 21 at 10:30.", """{"must_match_symbol":"SPY","min_indicators":1,"min_triggers":1}""");
         WriteTest("Other test", "Not selected.");
         var outDirectory = Path.Combine(_root, "runs");
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
 
         var (exit, output, _) = await Run("--suite", Suite, "--out", outDirectory, "--test", "ema CROSS");
 
@@ -165,6 +167,21 @@ public class ProgramJobTests : IDisposable
         Assert.Contains("dsl_preflight_failed", File.ReadAllText(Path.Combine(runFolder, "events.jsonl")));
         Assert.True(File.Exists(Path.Combine(runFolder, "run_meta.json")));
         Assert.True(File.Exists(Path.Combine(runFolder, "ema_cross", "repaired_spec.json")));
+    }
+
+    [Fact]
+    public async Task IntentRunBuildsTheDefaultGateWhenDslIndicatorsIsNull()
+    {
+        using var server = new FakeHttpServer((_, _) => (200, IntentReply(null)));
+        Environment.SetEnvironmentVariable("OPENAI_API_KEY", "test-key");
+        Environment.SetEnvironmentVariable("OPENAI_MODEL", "test-model");
+        Environment.SetEnvironmentVariable("OPENAI_BASE_URL", server.BaseUrl + "v1");
+        WriteTest("EMA cross", "Buy SPY at 10:30.");
+
+        var (exit, _, _) = await Run("--suite", Suite, "--out", Path.Combine(_root, "runs"));
+
+        Assert.Equal(0, exit);
+        Assert.Contains("\"key\":\"gate_all\"", File.ReadAllText(Path.Combine(RunFolder(Path.Combine(_root, "runs")), "ema_cross", "spec_attempt_0.json")));
     }
 
     [Fact]

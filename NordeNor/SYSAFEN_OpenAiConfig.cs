@@ -42,9 +42,9 @@ public sealed class SYSAFEN_OpenAiConfig
 
         var temperature = 0.7m;
         var temperatureRaw = (Environment.GetEnvironmentVariable("OPENAI_TEMPERATURE") ?? string.Empty).Trim();
-        // Parsing uses the current culture, so "0.2" can fail under a comma-decimal locale; an
+        // Parsing uses the invariant culture, so "0.2" reads the same under any locale; an
         // unparseable value silently keeps 0.7.
-        if (temperatureRaw.Length > 0 && decimal.TryParse(temperatureRaw, out var parsed))
+        if (temperatureRaw.Length > 0 && decimal.TryParse(temperatureRaw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var parsed))
         {
             temperature = parsed;
         }

@@ -29,11 +29,10 @@ public sealed class SYSAFEN_StrategyIntentV1
     public SYSAFEN_StrategyIntentScheduleV1? Schedule { get; init; }
 
     /// <summary>
-    /// An explicit JSON null here would overwrite the default with null, which the executor's loop
-    /// over this list does not guard against.
+    /// An explicit JSON null here is read as an empty list, like an omitted field.
     /// </summary>
     [JsonPropertyName("dsl_indicators")]
-    public IReadOnlyList<SYSAFEN_StrategyIntentDslIndicatorV1> DslIndicators { get; init; }
+    public IReadOnlyList<SYSAFEN_StrategyIntentDslIndicatorV1> DslIndicators { get; init => field = value ?? System.Array.Empty<SYSAFEN_StrategyIntentDslIndicatorV1>(); }
         = System.Array.Empty<SYSAFEN_StrategyIntentDslIndicatorV1>();
 
     // Optional in the LLM JSON. Defaults to empty lists when omitted.
