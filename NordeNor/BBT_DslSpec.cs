@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace BestBackTester;
 
 /// <summary>
-/// Strict parse of a canonical DSL config (see BBT_DslIntentGuidance): checks every node's kind,
+/// Strict parse of a canonical DSL config (see SYSAFEN_DslIntentGuidance): checks every node's kind,
 /// fields and operand types and throws a FormatException naming the JSON path of the first fault.
 /// </summary>
 public sealed class BBT_DslSpec
