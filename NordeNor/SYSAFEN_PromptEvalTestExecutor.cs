@@ -213,7 +213,7 @@ public sealed class SYSAFEN_PromptEvalTestExecutor
 
                 lastPipelineResult = await _validator.ExecuteWithLoggingAsync(
                     specJson: specJson,
-                    testName: testFolder,
+                    testFolder: testFolder,
                     events: _events,
                     artifacts: _artifacts);
 

@@ -31,38 +31,38 @@ public sealed class SYSAFEN_StrategySpecValidationPipeline
             // Each canonicalizer's output is reparsed before it is accepted; if reparsing fails
             // the whole run ends with SPEC_CANONICALIZE_FAILED instead of continuing with a
             // half-applied change.
-            if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeRedundantGateIndicators(canonicalRaw, out var canonical1, out var notes1))
+            if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeRedundantGateIndicators(canonicalRaw, out var gateJson, out var gateNotes))
             {
-                canonicalizations.AddRange(notes1);
-	                if (!_parser.TryParseV1(canonical1, out spec, out _, out _, out _))
+                canonicalizations.AddRange(gateNotes);
+	                if (!_parser.TryParseV1(gateJson, out spec, out _, out _, out _))
 	                    return SYSAFEN_SpecPipelineResult.ParseError("SPEC_CANONICALIZE_FAILED", "Canonicalizer produced invalid spec (gate).", null);
-                // Taking the text back from the parsed spec, not canonical1, keeps canonicalRaw
+                // Taking the text back from the parsed spec, not gateJson, keeps canonicalRaw
                 // and spec in step for the next step.
                 canonicalRaw = spec.RootRaw.GetRawText();
             }
 
-            if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeEveryMinuteScheduleNamedLikeTimeToWeekdayPoint(canonicalRaw, out var canonical2, out var notes2))
+            if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeEveryMinuteScheduleNamedLikeTimeToWeekdayPoint(canonicalRaw, out var scheduleNameJson, out var scheduleNameNotes))
             {
-                canonicalizations.AddRange(notes2);
-	                if (!_parser.TryParseV1(canonical2, out spec, out _, out _, out _))
+                canonicalizations.AddRange(scheduleNameNotes);
+	                if (!_parser.TryParseV1(scheduleNameJson, out spec, out _, out _, out _))
 	                    return SYSAFEN_SpecPipelineResult.ParseError("SPEC_CANONICALIZE_FAILED", "Canonicalizer produced invalid spec (schedule name).", null);
                 canonicalRaw = spec.RootRaw.GetRawText();
             }
 
-            if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeRedundantScheduleHosts(canonicalRaw, out var canonical6, out var notes6))
+            if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeRedundantScheduleHosts(canonicalRaw, out var scheduleHostJson, out var scheduleHostNotes))
             {
-                canonicalizations.AddRange(notes6);
-	                if (!_parser.TryParseV1(canonical6, out spec, out _, out _, out _))
+                canonicalizations.AddRange(scheduleHostNotes);
+	                if (!_parser.TryParseV1(scheduleHostJson, out spec, out _, out _, out _))
 	                    return SYSAFEN_SpecPipelineResult.ParseError("SPEC_CANONICALIZE_FAILED", "Canonicalizer produced invalid spec (schedule host).", null);
                 canonicalRaw = spec.RootRaw.GetRawText();
             }
 
             // Order matters: this runs after the schedule rewrites, so it sees schedules already
             // renamed and deduplicated.
-            if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeExitTimeTriggersToLegGroupEarlyExit(canonicalRaw, out var canonical3, out var notes3))
+            if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeExitTimeTriggersToLegGroupEarlyExit(canonicalRaw, out var exitTimeJson, out var exitTimeNotes))
             {
-                canonicalizations.AddRange(notes3);
-	                if (!_parser.TryParseV1(canonical3, out spec, out _, out _, out _))
+                canonicalizations.AddRange(exitTimeNotes);
+	                if (!_parser.TryParseV1(exitTimeJson, out spec, out _, out _, out _))
 	                    return SYSAFEN_SpecPipelineResult.ParseError("SPEC_CANONICALIZE_FAILED", "Canonicalizer produced invalid spec (exit time).", null);
                 canonicalRaw = spec.RootRaw.GetRawText();
             }
@@ -116,21 +116,21 @@ public sealed class SYSAFEN_StrategySpecValidationPipeline
     /// </summary>
     public async Task<SYSAFEN_SpecPipelineResult> ExecuteWithLoggingAsync(
         string specJson,
-        string testName,
+        string testFolder,
         SYSAFEN_PromptEvalJsonlEventWriter events,
         SYSAFEN_PromptEvalArtifactStore artifacts)
     {
         if (events is null) throw new ArgumentNullException(nameof(events));
         if (artifacts is null) throw new ArgumentNullException(nameof(artifacts));
 
-        await events.WriteEventAsync("pipeline_step", new { test = testName, step = "spec_parse_start" });
+        await events.WriteEventAsync("pipeline_step", new { test = testFolder, step = "spec_parse_start" });
         var result = Execute(specJson);
         // On a parse error no artifacts are written, only the error event.
         if (!result.ParseOk)
         {
             await events.WriteEventAsync("pipeline_step", new
             {
-                test = testName,
+                test = testFolder,
                 step = "spec_parse_error",
                 error_code = result.ParseErrorCode,
                 error = result.ParseErrorMessage,
@@ -141,11 +141,11 @@ public sealed class SYSAFEN_StrategySpecValidationPipeline
 
         // CanonicalSpecJson and RepairedSpecJson are set on every successful parse; the
         // empty-string fallback only guards the nullable type.
-        await artifacts.WriteTextAsync($"{testName}/canonical_spec.json", result.CanonicalSpecJson ?? string.Empty);
-        await artifacts.WriteTextAsync($"{testName}/repaired_spec.json", result.RepairedSpecJson ?? string.Empty);
+        await artifacts.WriteTextAsync($"{testFolder}/canonical_spec.json", result.CanonicalSpecJson ?? string.Empty);
+        await artifacts.WriteTextAsync($"{testFolder}/repaired_spec.json", result.RepairedSpecJson ?? string.Empty);
         await events.WriteEventAsync("pipeline_step", new
         {
-            test = testName,
+            test = testFolder,
             step = "spec_pipeline_done",
             preflight_ok = result.PreflightOk,
             canonicalizations = result.Canonicalizations,
