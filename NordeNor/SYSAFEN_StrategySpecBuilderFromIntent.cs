@@ -75,7 +75,7 @@ public sealed class SYSAFEN_StrategySpecBuilderFromIntent
                     }
                 }
 
-                var ind0 = new Dictionary<string, object?>
+                var specIndicator = new Dictionary<string, object?>
                 {
                     ["key"] = key,
                     ["kind"] = "dsl",
@@ -84,9 +84,9 @@ public sealed class SYSAFEN_StrategySpecBuilderFromIntent
                 };
 
                 if (ind.Expect.HasValue)
-                    ind0["expect"] = ind.Expect.Value;
+                    specIndicator["expect"] = ind.Expect.Value;
 
-                indicators.Add(ind0);
+                indicators.Add(specIndicator);
             }
 
             // If every entry was skipped, a constant-true gate is used so the schedule trigger
@@ -130,7 +130,7 @@ public sealed class SYSAFEN_StrategySpecBuilderFromIntent
             });
         }
 
-        var spec0 = new Dictionary<string, object?>
+        var spec = new Dictionary<string, object?>
         {
             ["version"] = "1",
             ["apply_mode"] = "merge",
@@ -153,7 +153,7 @@ public sealed class SYSAFEN_StrategySpecBuilderFromIntent
             ["delete_legs"] = Array.Empty<string>()
         };
 
-        var specJson = JsonSerializer.Serialize(spec0, new JsonSerializerOptions { WriteIndented = false });
+        var specJson = JsonSerializer.Serialize(spec, new JsonSerializerOptions { WriteIndented = false });
         return (specJson, notes);
     }
 
