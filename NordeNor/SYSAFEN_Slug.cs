@@ -28,18 +28,18 @@ public static class SYSAFEN_Slug
             return fallback;
         }
 
-        var sb = new List<char>(value.Length);
+        var chars = new List<char>(value.Length);
         bool lastWasUnderscore = false;
 
-        foreach (char ch0 in value.Trim().ToLowerInvariant())
+        foreach (char ch in value.Trim().ToLowerInvariant())
         {
             bool isAlphaNum =
-                (ch0 >= 'a' && ch0 <= 'z') ||
-                (ch0 >= '0' && ch0 <= '9');
+                (ch >= 'a' && ch <= 'z') ||
+                (ch >= '0' && ch <= '9');
 
             if (isAlphaNum)
             {
-                sb.Add(ch0);
+                chars.Add(ch);
                 lastWasUnderscore = false;
                 continue;
             }
@@ -47,12 +47,12 @@ public static class SYSAFEN_Slug
             // Any other character becomes an underscore separator (collapse repeats).
             if (!lastWasUnderscore)
             {
-                sb.Add('_');
+                chars.Add('_');
                 lastWasUnderscore = true;
             }
         }
 
-        string key = new string(sb.ToArray()).Trim('_');
+        string key = new string(chars.ToArray()).Trim('_');
 
         // Input made only of separators, such as "äöü" or "---", ends up empty and returns the
         // fallback.
