@@ -194,7 +194,7 @@ public sealed class SYSAFEN_PromptEvalTestExecutor
                 };
 
 
-                (string specJson, IReadOnlyList<string> notes) = _builder.Build(intent!);
+                (string specJson, IReadOnlyList<string> notes) = _builder.Build(intent);
 
                 lastSpecJson = specJson;
 

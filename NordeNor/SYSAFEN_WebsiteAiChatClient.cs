@@ -48,7 +48,7 @@ public sealed class SYSAFEN_WebsiteAiChatClient
         // already turned into null by the config.
         if (!string.IsNullOrWhiteSpace(_config.TestBypassKey))
         {
-            request.Headers.TryAddWithoutValidation("X-SYSAFEN-Test-Bypass", _config.TestBypassKey!);
+            request.Headers.TryAddWithoutValidation("X-SYSAFEN-Test-Bypass", _config.TestBypassKey);
         }
 
         using var response = await _httpClient.SendAsync(request);

@@ -172,7 +172,7 @@ namespace NordeNor
             // empty.
             if (!string.IsNullOrWhiteSpace(exportedSpecJson))
             {
-                await _artifacts.WriteTextAsync($"{testFolder}/exported_spec.json", exportedSpecJson!);
+                await _artifacts.WriteTextAsync($"{testFolder}/exported_spec.json", exportedSpecJson);
 
                 // Real preflight: dry-run the exported spec through the MCP tools endpoint.
                 try
